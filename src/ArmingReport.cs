@@ -16,7 +16,7 @@ internal static class ArmingReport
 
     internal static bool TryPatch(
         Harmony harmony, MethodBase target, string label,
-        HarmonyMethod prefix = null, HarmonyMethod postfix = null)
+        HarmonyMethod prefix = null, HarmonyMethod postfix = null, HarmonyMethod finalizer = null)
     {
         // Counted before the null check, so a missing target still appears in the total; for
         // example, three armed out of four attempted logs "3/4".
@@ -30,7 +30,7 @@ internal static class ArmingReport
         try
         {
             // Only a patch that returns without throwing is counted as armed.
-            harmony.Patch(target, prefix: prefix, postfix: postfix);
+            harmony.Patch(target, prefix: prefix, postfix: postfix, finalizer: finalizer);
             Armed++;
             Plugin.Log.LogInfo($"[armed] {label}");
             return true;

@@ -16,4 +16,9 @@ internal static class BulldozerPolicy
             _ => bulldozer ? ObjectFate.Remove : ObjectFate.Resnap,
         };
     }
+
+    /// <summary>
+    /// Whole earthworks are leveled from the first stroke when either AutoComplete or Bulldozer is on.
+    /// </summary>
+    internal static bool LevelsWholeEarthwork(bool autoComplete, bool bulldozer) => autoComplete || bulldozer;
 }

@@ -12,14 +12,6 @@ namespace AskaTidyTerrain;
 
 // The tile rectangles of a painted/filled hole, resting on the terrain, queried by point and
 // summarised as bounding circles.
-readonly struct QueryCircle
-{
-    internal QueryCircle(float x, float z, float radius) { X = x; Z = z; Radius = radius; }
-    internal float X { get; }
-    internal float Z { get; }
-    internal float Radius { get; }
-}
-
 sealed class Footprint
 {
     struct Tile

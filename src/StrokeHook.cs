@@ -191,7 +191,7 @@ internal static partial class StrokeHook
    {
       // A null plan field is skipped, so the tool keeps its own value there.
       if (plan.SetTerrainType   is { } setTerrainType)   tool.setTerrainType   = setTerrainType;
-      if (plan.TerrainType      is { } terrainType)      tool.terrainType      = terrainType;
+      if (plan.TerrainType      is { } terrainType)      tool.terrainType      = (TerraformingMap.TerrainType)terrainType;
       if (plan.SetVegetationMask is { } setVegetationMask) tool.setVegetationMask = setVegetationMask;
       if (plan.ClearVegetation  is { } clearVegetation)  tool.clearVegetation  = clearVegetation;
       if (plan.SetBiomeType     is { } setBiomeType)     tool.setBiomeType     = setBiomeType;

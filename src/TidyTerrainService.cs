@@ -946,7 +946,7 @@ internal static class TidyTerrainService
                 Vector3 pos = transform.position;
                 if (!footprint.Contains(pos.x, pos.z))
                     continue;
-                ObjectKind kind = IsCorpse(creature) ? ObjectKind.Corpse : ObjectKind.LiveCreature;
+                ObjectKind kind = IsCorpse(creature) ? ObjectKind.Corpse : ObjectKind.LivingCreature;
                 string name = SafeName(creature);
                 if (KeepReason(pos, new GroundSample(pos, transform), kind, bulldozer, tally, ref caveUnavailableLogged) == null)
                     RemoveCorpse(creature, name, tally);
