@@ -16,7 +16,7 @@ internal sealed class Road
     public NetworkStructureSplineLayoutState State;
     public HermiteSplineInterpolator Line;
 
-    /// <summary>A straight road along z from x0 to x1, a sample every 2 m at height y, cut into sections.</summary>
+    /// <summary>A straight road along z from x0 to x1, a sample every 2 m at height y, cut into sections ready to build.</summary>
     public Road(World world, float z, float x0, float x1, float y, int sections, float width = 3f)
     {
         var structure = new GameObject("Road").AddComponent<Structure>();
@@ -34,6 +34,7 @@ internal sealed class Road
         Hoe.splineLayoutState = State;
         Hoe.terraformingSpline = Spline;
         Hoe.heightmapTool = world.Tool;
+        for (var i = 0; i < sections; i++) State.SetSectionState(i, Hoe.interactReadyState);
     }
 }
 
