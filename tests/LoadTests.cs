@@ -15,7 +15,7 @@ public class LoadTests
         var lines = Loader.LoadLines;
         Assert.Equal(18, lines.Count(l => l.Contains("[armed] ")));
         Assert.Contains(lines, l => l.Contains("[TidyTerrain] armed 18/18 patches."));
-        var config = File.ReadAllText(Loader.Plugin.Config.ConfigFilePath);
+        var config = Loader.LoadConfig;
         foreach (var entry in new[] { "[TidyTerrain]", "Enabled = true", "AutoComplete = false", "Bulldozer = false",
                      "[TidyTerrain.Boulders]", "ExplosionEffects = true", "Big = Resnap", "Large = Resnap" })
             Assert.Contains(entry, config);

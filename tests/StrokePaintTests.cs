@@ -98,9 +98,9 @@ public class StrokePaintTests
         using var world = new World();
         Earthworks.ReadChoices();
         var (_, grid, hoe) = Earthworks.SurfacedField(world, Surface.Road, Corner, 1, 1, 12f);
-        grid.constants = null;
+        grid.grid = Array.Empty<bool>();
 
-        Assert.Throws<NullReferenceException>(() => hoe.TryLevelTile(0));
+        Assert.Throws<IndexOutOfRangeException>(() => hoe.TryLevelTile(0));
 
         var elsewhere = new Vector3(60f, 12f, 60f);
         world.Tool.RunOnArea(TerraformingToolOperation.Level, 2f, 2f, 0f, elsewhere, 0f);

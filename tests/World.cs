@@ -23,6 +23,7 @@ public static class Loader
 
     public static Plugin Plugin { get; private set; }
     public static string[] LoadLines { get; private set; }
+    public static string LoadConfig { get; private set; }
 
     public static void EnsureLoaded()
     {
@@ -34,6 +35,7 @@ public static class Loader
             Plugin = new Plugin();
             Plugin.Load();
             LoadLines = Log();
+            LoadConfig = File.ReadAllText(Plugin.Config.ConfigFilePath);
         }
     }
 
