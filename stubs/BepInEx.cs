@@ -175,6 +175,8 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
+        /// <summary>How many times the file was written.</summary>
+        public int Saves { get; private set; }
 
         public bool ContainsKey(ConfigDefinition key) => _entries.ContainsKey(key);
 
@@ -237,6 +239,7 @@ namespace BepInEx.Configuration
                 text.Append('\n');
             }
             File.WriteAllText(ConfigFilePath, text.ToString());
+            Saves++;
         }
 
         internal static string ToText(object value) => value switch
