@@ -63,7 +63,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
     public class Il2CppReferenceArray<T> : Il2CppArrayBase<T>
     {
-        public Il2CppReferenceArray(long size) : base(new T[size]) { }
         public Il2CppReferenceArray(T[] items) : base(items) { }
     }
 }
@@ -140,7 +139,6 @@ namespace Il2CppSystem
         public string FullName => ManagedType.FullName;
     }
 
-    public delegate void Action();
     public delegate void Action<T>(T obj);
     public delegate bool Predicate<T>(T obj);
 }
@@ -170,7 +168,6 @@ namespace Il2CppSystem.Collections.Generic
         public void Add(T item) => _items.Add(item);
         public override int Add(Object value) { _items.Add((T)(object)value); return _items.Count - 1; }
         public void Clear() => _items.Clear();
-        public bool Remove(T item) => _items.Remove(item);
 
         public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();

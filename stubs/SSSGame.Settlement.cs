@@ -13,7 +13,7 @@ namespace SSSGame
     public class StructureTemplate : ItemInfo
     {
         [Flags]
-        public enum Options { None = 0, DoBuild = 1, Silent = 2 }
+        public enum Options { None = 0, DoBuild = 1 }
     }
 
     public class Placement : Il2CppSystem.Object

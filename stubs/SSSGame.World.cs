@@ -41,7 +41,7 @@ namespace SSSGame
     public enum InstanceDestructionLevel { PLAYER = 0, BOMBS = 1, SYSTEM = 2 }
 
     [Flags]
-    public enum InstanceActivationContext { None = 0, Visible = 1, Interactable = 2, Physics = 4, HasGameObject = 1024 }
+    public enum InstanceActivationContext { None = 0, Visible = 1, HasGameObject = 1024 }
 
     public class WorldItemInstance : Il2CppSystem.Object
     {
@@ -82,7 +82,6 @@ namespace SSSGame
         public void RemoveObjectFromWorld()
         {
             if (WorldInstance != null && WorldInstance.IsRemovable(InstanceDestructionLevel.SYSTEM)) WorldInstance.Remove();
-            else if (WorldInstance == null) Destroy(gameObject);
         }
     }
 

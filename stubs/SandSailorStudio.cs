@@ -26,7 +26,6 @@ namespace SandSailorStudio.Storage
     {
         public string StorageRoot { get; set; }
         public string ActiveSessionID { get; set; }
-        public int SavesNotified { get; private set; }
 
         public bool TryGetSessionStoragePath(string sessionId, out string path)
         {
@@ -46,7 +45,9 @@ namespace SandSailorStudio.Storage
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void _NotifyClientsOfSuccessfulSave() => SavesNotified++;
+        public void _NotifyClientsOfSuccessfulSave()
+        {
+        }
     }
 }
 
@@ -82,7 +83,7 @@ namespace SandSailorStudio.Splines
 
 namespace SandSailorStudio.Localization
 {
-    public enum Language { english, german, french, spanish, polish, russian }
+    public enum Language { english, german, french }
 
     public class LocalizationManager : MonoBehaviour
     {

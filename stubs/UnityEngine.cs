@@ -42,8 +42,6 @@ namespace UnityEngine
 
         public static bool operator !=(Object a, Object b) => !(a == b);
 
-        public static implicit operator bool(Object o) => !IsNull(o);
-
         public override bool Equals(object obj) => obj is Object o ? this == o : obj is null && IsNull(this);
         public override int GetHashCode() => _instanceId;
         public override string ToString() => IsNull(this) ? "null" : $"{name} ({GetType().Name})";
@@ -54,8 +52,6 @@ namespace UnityEngine
             if (IsNull(obj)) return;
             obj.OnDestroyed();
         }
-
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
 
         internal virtual void OnDestroyed()
         {
@@ -84,8 +80,6 @@ namespace UnityEngine
     {
         internal readonly List<Component> Components = new();
         private bool _activeSelf = true;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name)
         {
@@ -279,7 +273,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; internal set; }
-        public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static int frameCount { get; internal set; }
@@ -292,7 +285,6 @@ namespace UnityEngine
         public static void RunFrame(float deltaTime = 1f / 60f)
         {
             Time.frameCount++;
-            Time.deltaTime = deltaTime;
             Time.unscaledDeltaTime = deltaTime;
             Time.time += deltaTime;
             Time.unscaledTime += deltaTime;
@@ -409,8 +401,6 @@ namespace UnityEngine
         public static float Min(float a, float b) => Math.Min(a, b);
         public static float Cos(float f) => MathF.Cos(f);
         public static float Sin(float f) => MathF.Sin(f);
-        public static float Clamp01(float f) => Math.Clamp(f, 0f, 1f);
-        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     }
 
     public class AnimationCurve : Il2CppSystem.Object
@@ -440,7 +430,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction> _listeners = new();
         public void AddListener(UnityAction call) => _listeners.Add(call);
-        public void RemoveListener(UnityAction call) => _listeners.Remove(call);
         public void Invoke() { foreach (var listener in _listeners.ToList()) listener(); }
     }
 }

@@ -50,7 +50,6 @@ namespace UnityEngine
         }
 
         public TextureFormat format { get; }
-        public bool isReadable { get; private set; } = true;
 
         internal override Color32[] Pixels(int element, int mip) => _pixels;
 
@@ -72,9 +71,9 @@ namespace UnityEngine
                 }
         }
 
+        /// <summary>Uploads the pixels; the stand-in keeps them where they are.</summary>
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
-            if (makeNoLongerReadable) isReadable = false;
         }
     }
 
