@@ -54,7 +54,7 @@ public class GridCellCompletionTests
     public void A_spawned_grid_of_an_earthwork_with_a_surface_waits_for_this_worlds_choices()
     {
         using var world = new World();
-        var (_, grid, state, _) = world.LevelField(Corner, 2, 1, World.Ground, Earthworks.Template(SurfaceChoices.LevelFieldTemplate));
+        var (_, grid, state, _) = world.LevelField(Corner, 2, 1, World.Ground, BuildUi.Template(BuildUi.LevelField));
 
         state.Spawned();
         World.Seconds(1f);

@@ -2,12 +2,10 @@ using System;
 using System.IO;
 using System.Linq;
 using AskaTidyTerrain;
-using SandSailorStudio.Inventory;
 using SandSailorStudio.Splines;
 using SandSailorStudio.Storage;
 using SSSGame;
 using SSSGame.Network;
-using SSSGame.UI;
 using UnityEngine;
 using Xunit;
 
@@ -56,7 +54,7 @@ public class StrokePaintTests
     public void A_stroke_on_an_earthwork_with_a_surface_is_held_back_until_this_worlds_choices_are_read()
     {
         using var world = new World();
-        var field = world.LevelField(Corner, 1, 1, 12f, Earthworks.Template(SurfaceChoices.LevelFieldTemplate));
+        var field = world.LevelField(Corner, 1, 1, 12f, BuildUi.Template(BuildUi.LevelField));
         var cell = field.grid.GetCellPosition(0);
 
         Assert.False(field.hoe.TryLevelTile(0));
@@ -122,26 +120,13 @@ internal static class Earthworks
         Assert.True(SurfaceChoices.Loaded);
     }
 
-    public static StructureTemplate Template(string name) => new() { name = name };
-
     /// <summary>
     /// The player presses Build on the template's page, confirms the surface on the wheel, and the
     /// game builds the structure, moved to the corner.
     /// </summary>
     public static Structure Build(World world, StructureTemplate template, Surface surface, Vector3 corner)
     {
-        InputManager.controls ??= new Controls();
-        var page = new GameObject("BuildPage").AddComponent<BuildPreviewTabPage>();
-        page._currentItem = new Item { info = template };
-        page.SelectForBuild();
-        Host.RunFrame();
-        var wheel = UnityEngine.Object.FindObjectOfType<SelectWheel>();
-        InputManager.controls.UI.Click.Perform();
-        Host.RunFrame();
-        wheel.Choose((int)surface);
-        Host.RunFrame();
-        var structures = world.Settlement.GetStructures();
-        var structure = structures[structures.Count - 1];
+        var structure = BuildUi.Place(world.Settlement, template, surface);
         Assert.Same(template, structure.Template);
         structure.transform.position = corner;
         return structure;
@@ -151,7 +136,7 @@ internal static class Earthworks
     public static (Structure structure, TerraformingGrid grid, TerraformingFieldInteraction hoe) SurfacedField(
         World world, Surface surface, Vector3 corner, int cellsX, int cellsZ, float reference)
     {
-        var structure = Build(world, Template(SurfaceChoices.LevelFieldTemplate), surface, corner);
+        var structure = Build(world, BuildUi.Template(BuildUi.LevelField), surface, corner);
         var field = world.LevelField(corner, cellsX, cellsZ, reference);
         field.grid.transform.SetParent(structure.transform, true);
         return (structure, field.grid, field.hoe);
