@@ -1,6 +1,6 @@
 // Stand-in for Unity's physics and terrain: a terrain component over one height field (with a
 // terrain-type map the game paints), its collider, box colliders, and raycasts that hit the
-// terrain at its height and boxes at their faces.
+// terrain at its height (vertical rays) and boxes at their faces.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -58,37 +58,16 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>The collider of the Terrain on the same game object; rays hit it where they cross its surface.</summary>
+    /// <summary>The collider of the Terrain on the same game object; vertical rays (the only ones cast) hit it at its height.</summary>
     public sealed class TerrainCollider : Collider
     {
         internal override bool Hit(Vector3 origin, Vector3 direction, float maxDistance, out float distance)
         {
             distance = 0f;
             var terrain = GetComponent<Terrain>();
-            if (terrain == null) return false;
-            if (Math.Abs(direction.x) < 1e-6f && Math.Abs(direction.z) < 1e-6f)
-            {
-                distance = (terrain.WorldHeight(origin) - origin.y) / direction.y;
-                return distance >= 0f && distance <= maxDistance;
-            }
-            // Other rays are marched in small steps; the crossing is refined between the last two samples.
-            const float step = 0.05f;
-            var previous = origin.y - terrain.WorldHeight(origin);
-            for (var t = step; t <= maxDistance + step; t += step)
-            {
-                var along = Math.Min(t, maxDistance);
-                var p = origin + direction * along;
-                var above = p.y - terrain.WorldHeight(p);
-                if (Math.Sign(above) != Math.Sign(previous) || above == 0f)
-                {
-                    distance = along - step * (above / (above - previous));
-                    distance = Math.Clamp(distance, 0f, maxDistance);
-                    return true;
-                }
-                previous = above;
-                if (along >= maxDistance) break;
-            }
-            return false;
+            if (terrain == null || direction.y == 0f) return false;
+            distance = (terrain.WorldHeight(origin) - origin.y) / direction.y;
+            return distance >= 0f && distance <= maxDistance;
         }
     }
 
