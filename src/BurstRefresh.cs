@@ -123,9 +123,9 @@ static class BurstRefresh
             applied.XMax - applied.XMin, applied.ZMax - applied.ZMin);
         try
         {
-            // A burst of a single stroke is not refreshed; only merges of two or more strokes
-            // reach the vegetation addon, and a missing addon instance skips the refresh.
-            var vfx = applied.Count > 1 ? VegetationVFXAddon.Instance : null;
+            // Every burst, of one stroke or more, reaches the vegetation addon; a missing addon
+            // instance skips the refresh.
+            var vfx = VegetationVFXAddon.Instance;
             if (vfx != null)
                 vfx.UpdateExcludedItems(region);
         }

@@ -15,7 +15,7 @@ public class BurstRefreshTests
         world.Tool.RunOnArea(TerraformingToolOperation.Level, 4f, 2f, 1f, new Vector3(x, World.Ground, z), 0f);
 
     [Fact]
-    public void Three_strokes_in_a_frame_refresh_their_merged_rectangle_once_on_the_next_frame_and_one_stroke_refreshes_nothing()
+    public void Three_strokes_in_a_frame_refresh_their_merged_rectangle_once_on_the_next_frame_and_one_stroke_its_own_square()
     {
         using var world = new World();
         var vegetation = Vegetation();
@@ -32,7 +32,8 @@ public class BurstRefreshTests
 
         Stroke(world, 60f, 60f);
         World.Seconds(0.3f);
-        Assert.Single(vegetation.Refreshed);
+        Assert.Equal(new Rect(56.25f, 56.25f, 7.5f, 7.5f), vegetation.Refreshed[1]);
+        Assert.Equal(2, vegetation.Refreshed.Count);
     }
 
     [Fact]
@@ -46,13 +47,15 @@ public class BurstRefreshTests
             var field = world.LevelField(new Vector3(20f, World.Ground, 20f), 4, 4, 8f);
             Assert.True(field.hoe.TryLevelTile(0));
             World.Seconds(0.5f);
-            Assert.Empty(vegetation.Refreshed);
+            // The hoe's own stroke is a burst of its own: a 2 m cell stroke with its 1.5 m blend
+            // dirties an 8 m square (5 nodes of 1 m, plus 3) around the first cell at 21 m.
+            Assert.Equal(new Rect(17f, 17f, 8f, 8f), Assert.Single(vegetation.Refreshed));
 
             World.Seconds(2f);
             Assert.True(World.Logged("bulldozer: finished 'Grid'"));
-            // The 15 other cells' centres lie at 21..27 m on each axis; a 2 m cell stroke with its
-            // 1.5 m blend dirties an 8 m square (5 nodes of 1 m, plus 3).
-            Assert.Equal(new Rect(17f, 17f, 14f, 14f), Assert.Single(vegetation.Refreshed));
+            // The 15 other cells' centres lie at 21..27 m on each axis.
+            Assert.Equal(2, vegetation.Refreshed.Count);
+            Assert.Equal(new Rect(17f, 17f, 14f, 14f), vegetation.Refreshed[1]);
         }
         finally
         {
