@@ -266,22 +266,20 @@ internal static class SurfaceChoices
         // Instance identity is only valid within one boot, so the file holds structure ids; the kind
         // check keeps an unrelated structure on that same id unpainted.
         int settlements = 0, bound = 0;
-        // Walks every settlement's list and uses each structure's index in that list as the id to
-        // look up in the record.
+        // Walks every settlement's list and looks each structure's id up in the record.
         foreach (Settlement settlement in UnityEngine.Object.FindObjectsOfType<Settlement>())
         {
             Il2CppSystem.Collections.Generic.List<Structure> structures = settlement != null ? settlement.GetStructures() : null;
             if (structures == null) continue;
             settlements++;
-            for (int id = 0; id < structures.Count; id++)
+            for (int index = 0; index < structures.Count; index++)
             {
-                // Indices that have no entry in the record are skipped without touching the
-                // structure.
-                if (!record.TryGet(id, out EarthworkKind kind, out Surface surface)) continue;
-                Structure structure = structures[id];
+                Structure structure = structures[index];
+                // Structures whose id has no entry in the record are skipped without touching them.
+                if (structure == null || !record.TryGet(structure.GetStructureID(), out EarthworkKind kind, out Surface surface)) continue;
                 // Carries lets a level field keep a Level choice and a path maker keep a
                 // LevelField choice; any other mismatch stays unbound.
-                if (structure == null || !Carries(structure.Template, kind)) continue;
+                if (!Carries(structure.Template, kind)) continue;
                 // Binding through SetChoice also makes EarthworkOf answer with the stored kind for
                 // this structure's components.
                 SetChoice(structure, kind, surface);

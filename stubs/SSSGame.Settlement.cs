@@ -31,15 +31,11 @@ namespace SSSGame
         public int TemplateID { get; set; }
         public Settlement Settlement { get; internal set; }
 
-        /// <summary>The structure's index in its settlement's structure list, or -1.</summary>
-        public int GetStructureID()
-        {
-            if (Settlement == null) return -1;
-            var structures = Settlement.GetStructures();
-            for (var i = 0; i < structures.Count; i++)
-                if (structures[i] == this) return i;
-            return -1;
-        }
+        /// <summary>The id the game numbers a structure with when it joins a settlement; a loaded
+        /// structure keeps the id it was saved with, which the host sets.</summary>
+        public int StructureID { get; set; } = -1;
+
+        public int GetStructureID() => Settlement != null ? StructureID : -1;
     }
 
     public class StructureNavigation : MonoBehaviour
@@ -57,6 +53,7 @@ namespace SSSGame
     {
         private readonly Il2CppSystem.Collections.Generic.List<Structure> _structures = new();
         public Structure _settlementCore;
+        private static int _nextStructureId;
 
         public Il2CppSystem.Collections.Generic.List<Structure> GetStructures() => _structures;
 
@@ -64,6 +61,7 @@ namespace SSSGame
         public void AddStructure(Structure structure)
         {
             structure.Settlement = this;
+            if (structure.StructureID < 0) structure.StructureID = _nextStructureId++;
             _structures.Add(structure);
         }
 

@@ -29,22 +29,25 @@ public class SurfaceChoicesTests
     public void Choices_saved_with_the_session_come_back_in_its_next_world_and_drive_the_strokes()
     {
         var root = NewStorageRoot();
+        int fieldId, rectangleId;
         using (var world = new World())
         {
             var storage = Storage(root);
             storage.SaveCurrentSession();
             Assert.False(File.Exists(RecordPath(root)));
 
-            BuildUi.Place(world.Settlement, BuildUi.Template(BuildUi.LevelField), Surface.Path);
-            BuildUi.Place(world.Settlement, BuildUi.Template("Rectangle", TotalTerrainIds.Rectangle), Surface.Road, submit: true);
+            fieldId = BuildUi.Place(world.Settlement, BuildUi.Template(BuildUi.LevelField), Surface.Path).GetStructureID();
+            rectangleId = BuildUi.Place(world.Settlement, BuildUi.Template("Rectangle", TotalTerrainIds.Rectangle), Surface.Road, submit: true).GetStructureID();
             storage.SaveCurrentSession();
             Assert.False(File.Exists(RecordPath(root) + ".tmp"));
         }
 
+        // The game loads the structures with their saved ids, here in the other order.
         using var next = new World();
         Storage(root);
-        var field = next.LevelField(new Vector3(20f, World.Ground, 20f), 2, 1, World.Ground, BuildUi.Template(BuildUi.LevelField));
         var rectangle = next.LevelField(new Vector3(40f, World.Ground, 40f), 2, 1, World.Ground, BuildUi.Template("Rectangle", TotalTerrainIds.Rectangle));
+        var field = next.LevelField(new Vector3(20f, World.Ground, 20f), 2, 1, World.Ground, BuildUi.Template(BuildUi.LevelField));
+        (rectangle.structure.StructureID, field.structure.StructureID) = (rectangleId, fieldId);
         Host.RunFrame();
 
         Assert.Equal(Surface.Path, SurfaceChoices.SurfaceOf(field.structure.GetInstanceID()));
