@@ -62,6 +62,7 @@ internal static class GridCellCompletion
         for (var i = _awaiting.Count - 1; i >= 0; i--)
         {
             var entry = _awaiting[i];
+            var removed = false;
             try
             {
                 if (entry.State == null) { _awaiting.RemoveAt(i); continue; }
@@ -74,11 +75,12 @@ internal static class GridCellCompletion
                 // Removed before refreshing so each spawned grid is refreshed once; the refresh
                 // itself reaches RefreshCellsHeightsPostfix, which does the marking.
                 _awaiting.RemoveAt(i);
+                removed = true;
                 grid.RefreshCellsHeights(false, true);
             }
             catch (Exception ex)
             {
-                _awaiting.RemoveAt(i);
+                if (!removed) _awaiting.RemoveAt(i);
                 WarnOnce(ref _warnedSpawnThrow, "refreshing a newly spawned leveling grid", ex);
             }
         }

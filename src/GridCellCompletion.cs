@@ -159,6 +159,7 @@ internal static class GridCellCompletion
         for (int i = _awaiting.Count - 1; i >= 0; i--)
         {
             AwaitingGrid entry = _awaiting[i];
+            bool removed = false;
             try
             {
                 if (entry.State == null) { _awaiting.RemoveAt(i); continue; }
@@ -184,13 +185,14 @@ internal static class GridCellCompletion
                 if (LevelShapeUnknown(grid) && Time.time < entry.GiveUpTime) continue;
 
                 _awaiting.RemoveAt(i);
+                removed = true;
                 // This refresh runs RefreshCellsHeightsPostfix, which performs the actual marking.
                 grid.RefreshCellsHeights(false, true);
             }
             catch (System.Exception ex)
             {
-                // A throwing entry is dropped rather than retried every frame.
-                _awaiting.RemoveAt(i);
+                // A throwing entry not removed yet is dropped rather than retried every frame.
+                if (!removed) _awaiting.RemoveAt(i);
                 WarnOnce(ref _warnedSpawnThrow, "refreshing a newly spawned leveling grid", ex);
             }
         }

@@ -133,9 +133,9 @@ internal static class LevelingCompletionPatch
             if (hasMask && !cells[i])
                 continue;
             Vector3 center = grid.GetCellPosition(i);
-            // Each tile spans one cell with a 1.5 m blend band, so tiles of neighbouring cells
-            // overlap inside their bands.
-            footprint.AddTile(center.x, center.z, cellSize, cellSize, BlendBandMeters, 0f);
+            // Each tile spans one cell with a 1.5 m blend band, turned to the grid's yaw, so tiles
+            // of neighbouring cells overlap inside their bands.
+            footprint.AddTile(center.x, center.z, cellSize, cellSize, BlendBandMeters, grid.terraformingInteraction.transform.eulerAngles.y);
         }
 
         return footprint;

@@ -672,7 +672,8 @@ internal static class TidyTerrainService
             try
             {
                 BiomeItemInstance biome = AsBiomeItemInstance(instances[index]);
-                if (biome == null)
+                // The query can return instances that are already destroyed; those are left alone.
+                if (biome == null || biome.Destroyed)
                     continue;
                 BiomeItemDescriptor descriptor = biome.Descriptor;
                 if (descriptor == null)
