@@ -748,7 +748,8 @@ namespace AskaTidyTerrain
                     // Only exact BiomeItemInstance objects go on; other instance kinds in the
                     // query result are skipped.
                     BiomeItemInstance biome = AsBiomeItemInstance(instances[i]);
-                    if (biome == null) continue;
+                    // Instances the query returns already destroyed are left alone.
+                    if (biome == null || biome.Destroyed) continue;
                     BiomeItemDescriptor descriptor = biome.Descriptor;
                     if (descriptor == null) continue;
 
