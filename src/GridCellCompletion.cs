@@ -106,25 +106,25 @@ internal static class GridCellCompletion
     // out through the _marking guard.
     public static void RefreshCellsHeightsPostfix(
         TerraformingGrid __instance,
-        System.Boolean shouldBeAbleToDismantle)
+        bool shouldBeAbleToDismantle)
     {
         if (_marking || !Plugin.ConfigEnabled.Value || !Plugin.AutoCompleteLevelCells) return;
         try
         {
             // An owned grid waits until the surface choices are loaded.
-            (_, System.Nullable<EarthworkKind> lateredOwner) = Owner(__instance);
-            // A null lateredOwner means the grid has no registered earthwork kind, so such a grid
+            (_, EarthworkKind? ownerKind) = Owner(__instance);
+            // A null ownerKind means the grid has no registered earthwork kind, so such a grid
             // goes ahead even before the choices load.
-            if (!SurfaceChoices.Loaded && lateredOwner is not null) return;
+            if (!SurfaceChoices.Loaded && ownerKind is not null) return;
 
             // Only grids whose owner has a surface get a record, and only their later painting is
             // limited to the marked cells.
-            bool surfaceSync = SurfaceChoices.HasSurface(lateredOwner);
-            if (surfaceSync) StartMarkRecord(__instance);
+            bool hasSurface = SurfaceChoices.HasSurface(ownerKind);
+            if (hasSurface) StartMarkRecord(__instance);
             // The second refresh runs only when cells were marked and the caller asked for
             // dismantling or the grid has a surface. That inner call re-enters this postfix, which
             // returns at once while _marking is set.
-            if (MarkAlreadyLevel(__instance) && (shouldBeAbleToDismantle || surfaceSync))
+            if (MarkAlreadyLevel(__instance) && (shouldBeAbleToDismantle || hasSurface))
             {
                 _marking = true;
                 try { __instance.RefreshCellsHeights(true, true); }
@@ -175,7 +175,7 @@ internal static class GridCellCompletion
                 // An owned grid waits until the surface choices are loaded.
                 if (!SurfaceChoices.Loaded)
                 {
-                    (_, System.Nullable<EarthworkKind> kind) = Owner(grid);
+                    (_, EarthworkKind? kind) = Owner(grid);
                     // This wait has no deadline: an owned grid stays queued until
                     // SurfaceChoices.Loaded becomes true.
                     if (kind is not null) continue;
@@ -209,7 +209,7 @@ internal static class GridCellCompletion
     }
 
     // The owner's tag id and its registered earthwork kind.
-    private static System.ValueTuple<int, System.Nullable<EarthworkKind>> Owner(
+    private static (int, EarthworkKind?) Owner(
         TerraformingGrid grid)
         => SurfaceChoices.EarthworkOf(grid);
 
@@ -217,7 +217,7 @@ internal static class GridCellCompletion
     private static bool CellsHoedOnly(TerraformingGrid grid)
     {
         // A grid with no template id returns false here, so it can still be marked and painted.
-        return SurfaceChoices.LevelTemplateId(grid) is int id && id != 919191602;
+        return SurfaceChoices.LevelTemplateId(grid) is int id && id != TotalTerrainIds.Rectangle;
     }
 
     // True while this grid's cell shape is still unknown.
@@ -226,7 +226,7 @@ internal static class GridCellCompletion
         // A missing template id counts as a known shape. Only an id other than both constants
         // makes the grid wait.
         return SurfaceChoices.LevelTemplateId(grid) is int id
-            && id != 919191602 && id != 919191604;
+            && id != TotalTerrainIds.Rectangle && id != TotalTerrainIds.Oval;
     }
 
     // Called by the plugin when world services are down (title, return to menu): every session
@@ -456,7 +456,7 @@ internal static class GridCellCompletion
         // With a reference level of 10.0, an average of 10.05 passes and 10.1 does not. A rejected
         // cell keeps accepted false and samples null.
         if (System.Math.Abs(grid.GetCellAverageHeight(cell) - grid.ReferenceLevel)
-            > 0.075f)
+            > LevelCellSelection.StrokeTolerance)
             return;
         accepted = GameAcceptsIfHoed(grid, interactMap, cell);
         samples = SampleCell(grid, cell, cellSize);

@@ -50,14 +50,14 @@ internal static partial class StrokeHook
    private static Saved          _saved;
 
    /// One column per surface in the plan tables.
-   private static readonly int Surfaces = Enum.GetValues(typeof(Surface)).Length;
+   private static readonly int SurfaceCount = Enum.GetValues(typeof(Surface)).Length;
 
    /// <summary>
    /// Indexed first by earthwork kind and then by surface, each sized from its enum's value count,
    /// so every kind-and-surface pair has one slot.
    /// </summary>
-   private static readonly StrokeFields[,] _plans      = new StrokeFields[Enum.GetValues(typeof(EarthworkKind)).Length, Surfaces];
-   private static readonly StrokeFields[,] _paintPlans = new StrokeFields[_plans.GetLength(0), Surfaces];
+   private static readonly StrokeFields[,] _plans      = new StrokeFields[Enum.GetValues(typeof(EarthworkKind)).Length, SurfaceCount];
+   private static readonly StrokeFields[,] _paintPlans = new StrokeFields[_plans.GetLength(0), SurfaceCount];
 
    /// A level tile's stroke is armed with the plan for its earthwork.
    public static bool TryLevelTilePrefix(TerraformingFieldInteraction __instance)
@@ -129,14 +129,14 @@ internal static partial class StrokeHook
    /// returns 'run'; true once the plan is set.
    private static bool TryPlan(Component interaction, out bool run)
    {
-      var (biome, kind) = SurfaceChoices.EarthworkOf(interaction); // the biome byte is read once
-      bool done = SurfaceChoices.HasSurface(kind);
+      var (key, kind) = SurfaceChoices.EarthworkOf(interaction); // the structure key is read once
+      bool hasSurface = SurfaceChoices.HasSurface(kind);
       // Example: while the choices are not loaded and the kind has a surface, run is false and the
       // game's stroke is held back. A loaded state, or a kind with no surface, gives true.
-      run = SurfaceChoices.Loaded || !done;
-      if (!SurfaceChoices.Loaded || !done || !Plugin.ConfigEnabled.Value) return false;
+      run = SurfaceChoices.Loaded || !hasSurface;
+      if (!SurfaceChoices.Loaded || !hasSurface || !Plugin.ConfigEnabled.Value) return false;
       // Reached only when the choices are loaded, the kind has a surface and the mod is enabled.
-      _plan = Plan(kind!.Value, SurfaceChoices.SurfaceOf(biome));
+      _plan = Plan(kind!.Value, SurfaceChoices.SurfaceOf(key));
       return true;
    }
 

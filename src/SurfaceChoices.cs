@@ -102,7 +102,7 @@ internal static class SurfaceChoices
     }
 
     // Per component instance id: the structure it belongs to, resolved once.
-    private static readonly Dictionary<int, Owner> _earthworks = new Dictionary<int, Owner>();
+    private static readonly Dictionary<int, Owner> _owners = new Dictionary<int, Owner>();
 
     /// <summary>
     /// Returns the mod's own kind when TotalTerrainIds knows the template id,
@@ -133,7 +133,7 @@ internal static class SurfaceChoices
     internal static (int key, EarthworkKind? kind) EarthworkOf(Component part)
     {
         int id = part.GetInstanceID();
-        if (!_earthworks.TryGetValue(id, out Owner owner))
+        if (!_owners.TryGetValue(id, out Owner owner))
         {
             // A component with no Structure above it caches Key 0 and a null Kind, so later calls
             // skip the search as well.
@@ -147,7 +147,7 @@ internal static class SurfaceChoices
                 PathMaker = template != null && template.name == PathMakerTemplate,
             };
             // Entries stay for the whole world; only ResetForWorld clears this cache.
-            _earthworks[id] = owner;
+            _owners[id] = owner;
         }
         // A recorded choice wins over the template, so an earthwork bound at placement or at load
         // answers with the kind stored for it.
@@ -166,7 +166,7 @@ internal static class SurfaceChoices
         // EarthworkOf has just cached this component's Owner, so this lookup reads that entry; any
         // kind other than Level, or a destroyed structure, gives null.
         if (kind != EarthworkKind.Level ||
-            !_earthworks.TryGetValue(part.GetInstanceID(), out Owner owner) ||
+            !_owners.TryGetValue(part.GetInstanceID(), out Owner owner) ||
             owner.Structure == null) return null;
         return owner.Structure.TemplateID;
     }
@@ -209,7 +209,7 @@ internal static class SurfaceChoices
     internal static void ResetForWorld()
     {
         _choices.Clear();
-        _earthworks.Clear();
+        _owners.Clear();
         _storage = null;
         // With _loaded false, Tick looks for the new session's file again and BeforeSave skips
         // saving until that file has been read.
