@@ -105,8 +105,8 @@ internal static class BulldozerService
         {
             // The batch index advances before any cell is struck, so a batch that throws is never
             // retried. Stroked counts only the cells the game accepted.
-            foreach (var cell in Batches[NextBatch++])
-                if (Interaction.TryLevelTile(Cells[cell]))
+            foreach (var position in Batches[NextBatch++])
+                if (Interaction.TryLevelTile(Cells[position]))
                     Stroked++;
         }
 
@@ -475,7 +475,7 @@ internal static class BulldozerService
             EarthworkKey = grid.Pointer,
             Name = grid.gameObject.name,
             Cells = cells.ToArray(),
-            Batches = LevelBatches.Plan(xs.ToArray(), zs.ToArray(), constants.tileSize, 1.5f, yaw),
+            Batches = LevelBatches.Plan(xs.ToArray(), zs.ToArray(), constants.tileSize, LevelingCompletionPatch.BlendBandMeters, yaw),
             Footprint = LevelingCompletionPatch.BuildGridFootprint(grid),
             Y = grid.ReferenceLevel,
             ItemsBefore = itemsBefore,

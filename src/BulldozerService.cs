@@ -112,9 +112,9 @@ internal static class BulldozerService
         {
             // NextBatch moves on before any cell is stroked, so a batch is never repeated, even
             // when a stroke in it throws.
-            foreach (var cell in Batches[NextBatch++])
+            foreach (var position in Batches[NextBatch++])
             {
-                if (Interaction.TryLevelTile(Cells[cell]))
+                if (Interaction.TryLevelTile(Cells[position]))
                 {
                     Stroked++;
                 }
@@ -537,8 +537,8 @@ internal static class BulldozerService
         }
 
         var cells = new List<int>();
-        var blockX = new List<int>();
-        var blockZ = new List<int>();
+        var tileX = new List<int>();
+        var tileZ = new List<int>();
         for (var i = 0; i < cellCount; i++)
         {
             if (!mask[i] || i == triggerCell)
@@ -548,8 +548,8 @@ internal static class BulldozerService
 
             var tile = grid.IndexToTile(i);
             cells.Add(i);
-            blockX.Add((int)tile.x);
-            blockZ.Add((int)tile.z);
+            tileX.Add((int)tile.x);
+            tileZ.Add((int)tile.z);
         }
 
         // The batches are planned from the tile coordinates, the tile size and the grid's stroke
@@ -563,7 +563,7 @@ internal static class BulldozerService
             EarthworkKey = grid.Pointer,
             Name = grid.gameObject.name,
             Cells = [..cells],
-            Batches = LevelBatches.Plan([..blockX], [..blockZ], constants.tileSize, 1.5f, yaw),
+            Batches = LevelBatches.Plan([..tileX], [..tileZ], constants.tileSize, LevelingCompletionPatch.BlendBandMeters, yaw),
             Footprint = LevelingCompletionPatch.BuildGridFootprint(grid),
             Y = grid.ReferenceLevel,
             ItemsBefore = itemsBefore,
