@@ -15,7 +15,6 @@ using BepInEx.Unity.IL2CPP;
 using HarmonyLib;
 using Il2CppInterop.Runtime.Injection;
 using UnityEngine;
-using HarmonyX = HarmonyLib.Harmony;
 
 namespace AskaTidyTerrain
 {
@@ -90,7 +89,7 @@ namespace AskaTidyTerrain
 
             // A single Harmony instance, keyed by the plugin GUID, carries every patch in this
             // method.
-            var harmony = new HarmonyX(PluginGuid);
+            var harmony = new Harmony(PluginGuid);
 
             // Takes the logger, the name TidyTerrain_Tool, a zero vector and the TidyTerrainTool
             // type registered just above.

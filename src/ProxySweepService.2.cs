@@ -112,8 +112,8 @@ internal static class ProxySweepService
             _scratch.Clear();
             manager.GetAllInstancesList(_scratch, entry, UnityEngine.Quaternion.identity,
                 new UnityEngine.Vector3(QueryRadiusMeters, QueryRadiusMeters, QueryRadiusMeters),
-                (SDFShape)1, null,
-                (InstanceActivationContext)1024, allowDestroyed: false);
+                SDFShape.Sphere, null,
+                InstanceActivationContext.HasGameObject, allowDestroyed: false);
             int n = _scratch.Count;
             for (int i = 0; i < n; i++)
             {

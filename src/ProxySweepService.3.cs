@@ -103,7 +103,7 @@ namespace AskaTidyTerrain
                 // including nearby ones that are not this entry.
                 rm.GetAllInstancesList(_scratch, entry, UnityEngine.Quaternion.identity,
                     new UnityEngine.Vector3(QueryRadiusMeters, QueryRadiusMeters, QueryRadiusMeters),
-                    (SDFShape)1, null, (InstanceActivationContext)1024, false);
+                    SDFShape.Sphere, null, InstanceActivationContext.HasGameObject, false);
 
                 for (int k = _scratch.Count, j = 0; j < k; j++)
                 {

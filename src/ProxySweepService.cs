@@ -9,8 +9,6 @@
 using System;
 using BepInEx.Logging;
 using UnityEngine;
-using HarmonyX = HarmonyLib.Harmony;
-using HarmonyMethod = HarmonyLib.HarmonyMethod;
 
 namespace AskaTidyTerrain
 {

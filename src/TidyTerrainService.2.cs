@@ -592,12 +592,12 @@ namespace AskaTidyTerrain
             }
         }
 
-        private static bool ResnapInventoryItemInstance(WorldItemInstance wi, Vector3 currentPos, float groundY)
+        private static bool ResnapInventoryItemInstance(WorldItemInstance wi, Vector3 currentPos, float targetY)
         {
             try
             {
                 InventoryItemInstance inv = wi.Cast<InventoryItemInstance>();
-                Vector3 newPos = new Vector3(currentPos.x, groundY, currentPos.z);
+                Vector3 newPos = new Vector3(currentPos.x, targetY, currentPos.z);
                 bool instant = true;
                 bool applyXZ = false;
                 // instant true with applyXZ false asks for an immediate move with X/Z left as they
@@ -612,7 +612,7 @@ namespace AskaTidyTerrain
             }
         }
 
-        private static bool ResnapBiomeItemInstance(WorldItemInstance wi, Transform objTransform, Vector3 currentPos, float groundY)
+        private static bool ResnapBiomeItemInstance(WorldItemInstance wi, Transform objTransform, Vector3 currentPos, float targetY)
         {
             try
             {
@@ -653,7 +653,7 @@ namespace AskaTidyTerrain
                     return false;
                 }
 
-                Vector3 newPos = new Vector3(currentPos.x, groundY, currentPos.z);
+                Vector3 newPos = new Vector3(currentPos.x, targetY, currentPos.z);
 
                 // Visual: move the live GameObject transform if there is one.
                 if (objTransform != null)
@@ -662,7 +662,7 @@ namespace AskaTidyTerrain
                 }
 
                 // Persistence: write the new Y into the buffer's positions array; X/Z stay as the engine has them.
-                float3 newPosFloat3 = new float3(currentPos.x, groundY, currentPos.z);
+                float3 newPosFloat3 = new float3(currentPos.x, targetY, currentPos.z);
                 // Writes the whole float3 but keeps the original X/Z, so only Y changes in the
                 // stored instance data.
                 positionsArray[index] = newPosFloat3;

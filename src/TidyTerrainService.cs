@@ -577,12 +577,12 @@ internal static class TidyTerrainService
         }
     }
 
-    private static bool ResnapInventoryItemInstance(WorldItemInstance wi, Vector3 currentPos, float groundY)
+    private static bool ResnapInventoryItemInstance(WorldItemInstance wi, Vector3 currentPos, float targetY)
     {
         try
         {
             InventoryItemInstance item = wi.Cast<InventoryItemInstance>();
-            var target = new Vector3(currentPos.x, groundY, currentPos.z);
+            var target = new Vector3(currentPos.x, targetY, currentPos.z);
             bool first = true;
             bool second = false;
             item.SetPosition(ref target, ref first, ref second);
@@ -595,7 +595,7 @@ internal static class TidyTerrainService
         }
     }
 
-    private static bool ResnapBiomeItemInstance(WorldItemInstance wi, Transform objTransform, Vector3 currentPos, float groundY)
+    private static bool ResnapBiomeItemInstance(WorldItemInstance wi, Transform objTransform, Vector3 currentPos, float targetY)
     {
         try
         {
@@ -634,12 +634,12 @@ internal static class TidyTerrainService
 
             // Only Y changes; X and Z stay as they were. This is what lets the pass index and
             // AlreadyMovedThisPass match the object by XZ alone.
-            var target = new Vector3(currentPos.x, groundY, currentPos.z);
+            var target = new Vector3(currentPos.x, targetY, currentPos.z);
             if (objTransform != null)
                 objTransform.position = target;
             // Writes the native position array as well as the transform. These array writes are
             // why RefreshMovedWorldGenCells must clear the affected vegetation cells afterwards.
-            positions[slot] = new float3(currentPos.x, groundY, currentPos.z);
+            positions[slot] = new float3(currentPos.x, targetY, currentPos.z);
             // Recorded here so the supplementary scan skips this object and the cell refresh knows
             // which cells changed.
             _movedWorldGenPositions.Record(target.x, target.z, target.y);
@@ -720,8 +720,8 @@ internal static class TidyTerrainService
     }
 
     /// <summary>
-    /// Queries the ResourceManager once per circle, using a cube the circle's diameter on each
-    /// side, centred at height y. Circles can overlap, so instances are de-duplicated by native
+    /// Queries the ResourceManager once per circle, using a sphere the circle's diameter across,
+    /// centred at height y. Circles can overlap, so instances are de-duplicated by native
     /// pointer. Returns null, after logging consequence, when there is no ResourceManager or the
     /// query throws; partial results are then discarded.
     /// </summary>
@@ -748,9 +748,9 @@ internal static class TidyTerrainService
                     new Vector3(circle.X, y, circle.Z),
                     Quaternion.identity,
                     new Vector3(diameter, diameter, diameter),
-                    (SandSailorStudio.Render.SDFShape)1,
+                    SandSailorStudio.Render.SDFShape.Sphere,
                     null,
-                    (InstanceActivationContext)1024,
+                    InstanceActivationContext.HasGameObject,
                     false);
                 for (int index = 0; index < buffer.Count; index++)
                 {
