@@ -225,7 +225,7 @@ internal static class BoulderService
                 boulderNamesMissing++;
                 continue;
             }
-            if (!BoulderGroups.TryGetGroup(name, out var decisionName))
+            if (!BoulderGroups.TryGetGroup(name, out var groupName))
             {
                 // A boulder whose name matches no group keeps vanilla behavior; say so once
                 // per name.
@@ -234,10 +234,10 @@ internal static class BoulderService
                 continue;
             }
             groupedDescriptors++;
-            if (!descriptorsByGroup.TryGetValue(decisionName, out var group))
+            if (!descriptorsByGroup.TryGetValue(groupName, out var group))
             {
                 group = new List<BiomeItemDescriptor>();
-                descriptorsByGroup[decisionName] = group;
+                descriptorsByGroup[groupName] = group;
             }
             group.Add(descriptor);
         }
@@ -274,7 +274,7 @@ internal static class BoulderService
         // The maps are built in locals first, so an exception earlier in the walk leaves the
         // previous caches and state untouched.
         _actionsByDescriptor.Clear();
-        foreach (var s in actionsByDescriptor) _actionsByDescriptor.Add(s.Key, s.Value);
+        foreach (var kv in actionsByDescriptor) _actionsByDescriptor.Add(kv.Key, kv.Value);
 
         _boulderDescriptors.Clear();
         foreach (var p in boulderDescriptors) _boulderDescriptors.Add(p);

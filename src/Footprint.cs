@@ -231,7 +231,7 @@ sealed class Footprint
             circles.Add(new QueryCircle(
                 x: box[0] + hx,
                 z: box[2] + hz,
-                radius: (float)System.Math.Sqrt((double)(hx * hx + hz * hz))));
+                radius: (float)System.Math.Sqrt(hx * hx + hz * hz)));
         }
         return circles;
     }

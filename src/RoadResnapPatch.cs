@@ -134,16 +134,16 @@ internal static class RoadResnapPatch
         }
 
         // interaction is not null here, because the state was read from it.
-        var layout = BuildFootprint(interaction, interpolator, template, out var y);
+        var footprint = BuildFootprint(interaction, interpolator, template, out var y);
 
-        if (layout.IsEmpty)
+        if (footprint.IsEmpty)
         {
             return;
         }
 
         LevelingCompletionPatch.QueuePass(
             spline.Pointer,
-            layout,
+            footprint,
             y);
     }
 
@@ -202,7 +202,7 @@ internal static class RoadResnapPatch
 
         _strokes.TryGetValue(interpolator.Pointer, out var byIndex);
 
-        var layout = new Footprint();
+        var footprint = new Footprint();
 
         var sampleCount = interpolator.GetSampleCount();
         var sectionCount = interpolator.GetSectionCount();
@@ -243,11 +243,11 @@ internal static class RoadResnapPatch
             // -1 and is skipped.
             if (after > before)
             {
-                layout.AddStrip(xz.GetRange(before, after - before + 1), stroke.Width, EdgeMarginMeters);
+                footprint.AddStrip(xz.GetRange(before, after - before + 1), stroke.Width, EdgeMarginMeters);
             }
         }
 
-        return layout;
+        return footprint;
     }
 
     /// <summary>

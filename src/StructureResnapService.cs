@@ -59,15 +59,15 @@ internal static class StructureResnapService
       // The margin widens the query so structures whose centres sit just outside the circle are
       // still found. Example: a radius of 4 with a margin of 1 queries 5, which is compared below
       // as 25 squared.
-      float queryRadius = radius + Plugin.StructureRadiusMargin;
+      float searchRadius = radius + Plugin.StructureRadiusMargin;
       var results = new Il2CppSystem.Collections.Generic.List<Structure>();
       int count;
       try
       {
          Vector3 queryCenter   = center;
          // The copies keep center and radius unchanged whatever the ref call does with them.
-         float   queryRadius2 = queryRadius; // ref-bindable locals
-         settlement.FindStructuresInRange(ref queryCenter, ref queryRadius2, results, null);
+         float   queryRadius   = searchRadius; // ref-bindable locals
+         settlement.FindStructuresInRange(ref queryCenter, ref queryRadius, results, null);
       }
       catch (Exception e)
       {
@@ -87,7 +87,7 @@ internal static class StructureResnapService
 
       if (count <= 0) return 0;
 
-      float searchRadiusSq = queryRadius * queryRadius;
+      float searchRadiusSq = searchRadius * searchRadius;
       int moved = 0;
 
       // Each structure runs in its own try, so a throw is logged under its label and the loop
@@ -112,12 +112,12 @@ internal static class StructureResnapService
             // A structure seated on another one is left where it is.
             if (IsStackedOnAnotherStructure(t, out string carrierLabel)) continue;
 
-            float searchX  = t.position.x - center.x;
-            float searchZ  = t.position.z - center.z;
+            float dx = t.position.x - center.x;
+            float dz = t.position.z - center.z;
             Vector3 currentPos = t.position;
             // Horizontal distance only, against the squared query radius: a structure at dx 3, dz
             // 4 is 25 away squared and stays in with a radius of 5.
-            if (searchX * searchX + searchZ * searchZ > searchRadiusSq) continue;
+            if (dx * dx + dz * dz > searchRadiusSq) continue;
             if (!footprint.IsNear(currentPos.x, currentPos.z, Plugin.StructureRadiusMargin)) continue;
             // Marked only after the distance tests, so a structure outside this circle can still
             // be taken by a later one.
