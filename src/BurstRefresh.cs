@@ -92,7 +92,7 @@ static class BurstRefresh
     /// Midpoints round away from zero, so an extent of 2.5 spacings counts as 3 nodes.
     /// </summary>
     static int Nodes(float extent, float spacing) =>
-        (int)Math.Round((double)(extent / spacing), MidpointRounding.AwayFromZero);
+        (int)Math.Round(extent / spacing, MidpointRounding.AwayFromZero);
 
     // Per-frame bookkeeping.
     internal static void Tick()

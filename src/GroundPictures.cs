@@ -252,14 +252,14 @@ internal static class GroundPictures
             // Starts at half of baseWidth and shrinks linearly, but never below half a pixel.
             var halfWidth = Math.Max(0.5f, baseWidth * (1f - along) * 0.5f);
             var colour = Color32.Lerp(dark, light, along);
-            for (var dx = (int)(x - halfWidth); dx <= (int)(x + halfWidth); dx++)
+            for (var column = (int)(x - halfWidth); column <= (int)(x + halfWidth); column++)
             {
-                // Each step paints one row, px, across a run of columns. Texels outside the
+                // Each step paints one row across a run of columns. Texels outside the
                 // picture are skipped rather than wrapped.
-                var px = (int)y;
-                if (dx >= 0 && dx < width && px >= 0 && px < height)
+                var row = (int)y;
+                if (column >= 0 && column < width && row >= 0 && row < height)
                 {
-                    pixels[px * width + dx] = colour;
+                    pixels[row * width + column] = colour;
                 }
             }
         }

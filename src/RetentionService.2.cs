@@ -178,8 +178,8 @@ namespace AskaTidyTerrain
             if (tableCount == 0)
                 return;
 
-            var sssGroups = new Dictionary<string, List<BiomeItemDescriptor>>();
-            int stepCount = 0, deletableCount = 0, missingPrefabCount = 0;
+            var deletable = new Dictionary<string, List<BiomeItemDescriptor>>();
+            int descriptorCount = 0, deletableCount = 0, missingPrefabCount = 0;
 
             Il2CppSystem.Collections.Generic.Dictionary<int, BiomeItemDescriptor>.Enumerator e = table.GetEnumerator();
             while (e.MoveNext())
@@ -187,7 +187,7 @@ namespace AskaTidyTerrain
                 BiomeItemDescriptor d = e.Current.Value;
                 if (d == null)
                     continue;
-                stepCount++;
+                descriptorCount++;
 
                 GameObject prefab = d._biomeItemPrefab;
                 string name = prefab != null ? prefab.name : null;
@@ -207,21 +207,21 @@ namespace AskaTidyTerrain
                 List<BiomeItemDescriptor> group;
                 // Several descriptors can share a prefab name; they are grouped and all follow one
                 // config entry.
-                if (!sssGroups.TryGetValue(name, out group))
+                if (!deletable.TryGetValue(name, out group))
                 {
                     group = new List<BiomeItemDescriptor>();
-                    sssGroups.Add(name, group);
+                    deletable.Add(name, group);
                 }
                 group.Add(d);
             }
 
             // Returning here leaves _initialized false, so the next call tries again.
-            if (stepCount == 0)
+            if (descriptorCount == 0)
                 return;
 
             _deletable.Clear();
             _keepEntries.Clear();
-            foreach (var kv in sssGroups)
+            foreach (var kv in deletable)
                 _deletable.Add(kv.Key, kv.Value);
 
             // Bind one config entry per deletable type in one batch.
@@ -278,7 +278,7 @@ namespace AskaTidyTerrain
                 ? $"re-enumerated (descriptor table changed {replacedCount} -> {tableCount})"
                 : "initialized";
             Plugin.Log.LogInfo(
-                $"[TidyTerrain] retention {how}: {stepCount} descriptor(s), {deletableCount} deletable, {_keepEntries.Count} [{RetentionSection}] entries bound.");
+                $"[TidyTerrain] retention {how}: {descriptorCount} descriptor(s), {deletableCount} deletable, {_keepEntries.Count} [{RetentionSection}] entries bound.");
         }
 
         // --- open / close: instance writes with an exact flip-list restore ---

@@ -366,10 +366,10 @@ internal static class RetentionService
                 $"{string.Join(", ", unbindable)}");
         }
 
-        var wasGrowthRefresh = firstTime ? "initialized" : $"re-enumerated (descriptor table changed {previousCount} -> {tableCount})";
+        var outcome = firstTime ? "initialized" : $"re-enumerated (descriptor table changed {previousCount} -> {tableCount})";
 
         Plugin.Log.LogInfo(
-            $"[TidyTerrain] retention {wasGrowthRefresh}: {descriptorCount} descriptor(s), {deletableCount} deletable, " +
+            $"[TidyTerrain] retention {outcome}: {descriptorCount} descriptor(s), {deletableCount} deletable, " +
             $"{_keepEntries.Count} [{RetentionSection}] entries bound.");
     }
 
