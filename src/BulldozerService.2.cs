@@ -500,12 +500,12 @@ internal static class BulldozerService
     {
         var count = spline.GetCellsCount();
         var sections = new List<int>();
-        var opening = 0;
+        var notReady = 0;
         for (var section = 0; section < count; section++)
         {
             // A section below the interact-ready state is counted as not ready to build.
             if (state.GetSectionState(section) < interaction.interactReadyState)
-                opening++;
+                notReady++;
 
             // A built section has nothing left to level.
             if (section == triggerSection || RoadRun.IsBuilt(state, interaction, section))
@@ -522,14 +522,14 @@ internal static class BulldozerService
             EarthworkKey = spline.Pointer,
             Name = spline.gameObject.name,
             Sections = sections.ToArray(),
-            NotReady = opening,
+            NotReady = notReady,
             ItemsBefore = itemsBefore,
         };
         _runs.Add(run);
         Plugin.Log.LogInfo(
             $"[TidyTerrain] bulldozer: first hoe stroke on road '{run.Name}'; leveling {run.Sections.Length} more of its {count} section(s), " +
             $"one per frame, then clearing its footprint of the {itemsBefore.Count} item(s) recorded before the stroke. " +
-            $"{opening} section(s) are not ready to build.");
+            $"{notReady} section(s) are not ready to build.");
         return true;
     }
 

@@ -15,10 +15,10 @@ namespace AskaTidyTerrain
             // restored in finally even if binding throws.
             bool saveOnConfigSet = config.SaveOnConfigSet;
             config.SaveOnConfigSet = false;
-            int bound;
+            int added;
             try
             {
-                bound = bindAll();
+                added = bindAll();
             }
             finally
             {
@@ -27,13 +27,13 @@ namespace AskaTidyTerrain
 
             // Saves only when the caller had auto-save on and at least one new entry was added;
             // with zero new entries nothing is written.
-            if (bound > 0 && saveOnConfigSet)
+            if (added > 0 && saveOnConfigSet)
             {
                 try { config.Save(); }
                 catch (Exception e)
                 {
                     Plugin.Log.LogError(
-                        $"[TidyTerrain] saving the config after binding {bound} new entr(ies)" +
+                        $"[TidyTerrain] saving the config after binding {added} new entr(ies)" +
                         $" threw; they apply this session but may not be in the file: {e}");
                 }
             }

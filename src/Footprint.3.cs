@@ -46,9 +46,9 @@ namespace AskaTidyTerrain
                 float dz = z - t.CenterZ;
                 // Rotates the offset into the tile's frame; the sign convention must match the one
                 // QueryCircles uses for the bounding box.
-                float local = dx * t.Cos - dz * t.Sin;
-                float along = dx * t.Sin + dz * t.Cos;
-                if (Math.Abs(local) <= t.HalfWidth && Math.Abs(along) <= t.HalfHeight)
+                float localX = dx * t.Cos - dz * t.Sin;
+                float localZ = dx * t.Sin + dz * t.Cos;
+                if (Math.Abs(localX) <= t.HalfWidth && Math.Abs(localZ) <= t.HalfHeight)
                     return true;
             }
             return false;

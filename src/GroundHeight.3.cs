@@ -86,8 +86,8 @@ internal static class GroundHeight
         {
             bool hasTerrain = false;
             float bestTerrainY = float.NegativeInfinity;
-            bool hasNonTerrain = false;
-            float bestOtherY = float.NegativeInfinity;
+            bool hasAny = false;
+            float bestAnyY = float.NegativeInfinity;
             // The ray starts 200 m above the item and runs 400 m, so it reaches ground up to 200 m
             // below the item.
             Vector3 start = new(atPos.x, atPos.y + RaycastStartHeightMeters, atPos.z);
@@ -112,10 +112,10 @@ internal static class GroundHeight
 
                 // Every hit, terrain included, competes here; this fallback height is used only
                 // when no terrain was hit.
-                if (!hasNonTerrain || hit.point.y > bestOtherY)
+                if (!hasAny || hit.point.y > bestAnyY)
                 {
-                    hasNonTerrain = true;
-                    bestOtherY = hit.point.y;
+                    hasAny = true;
+                    bestAnyY = hit.point.y;
                 }
             }
 
@@ -124,9 +124,9 @@ internal static class GroundHeight
                 groundY = bestTerrainY;
                 return true;
             }
-            if (hasNonTerrain)
+            if (hasAny)
             {
-                groundY = bestOtherY;
+                groundY = bestAnyY;
                 return true;
             }
         }

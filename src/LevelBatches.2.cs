@@ -23,11 +23,11 @@ internal static class LevelBatches
         var ax = Math.Abs(Math.Cos(rad));
         var az = Math.Abs(Math.Sin(rad));
         // Each padded AABB is at most (cell + 2*band) * (ax + az) long per axis.
-        var spanPerUnit = (cellSize + 2.0 * blendBand) * (ax + az);
+        var span = (cellSize + 2.0 * blendBand) * (ax + az);
         // Example: cell 2, band 1 at 0° give span 4, step 2 and stride ceil((4+2)/2) = 3; at 45°
         // the stride is ceil(5.41) = 6.
-        var stepPerUnit = cellSize * Math.Max(ax, az);
-        return Math.Max(1, (int)Math.Ceiling((spanPerUnit + SampleMarginMeters) / stepPerUnit));
+        var step = cellSize * Math.Max(ax, az);
+        return Math.Max(1, (int)Math.Ceiling((span + SampleMarginMeters) / step));
     }
 
     /// <param name="tileX"/><param name="tileZ">Tile coordinates on the cell lattice.</param>
@@ -38,11 +38,11 @@ internal static class LevelBatches
         for (var i = 0; i < tileX.Length; i++)
         {
             // FloorMod keeps negative tile coordinates in range: -1 mod 3 is 2.
-            var cx = FloorMod(tileZ[i], stride);
-            var cy = FloorMod(tileX[i], stride);
+            var zResidue = FloorMod(tileZ[i], stride);
+            var xResidue = FloorMod(tileX[i], stride);
             // Keys are unique in [0, stride²), so there are at most stride² batches, returned in
             // key order.
-            var key = cx * stride + cy;
+            var key = zResidue * stride + xResidue;
             if (!buckets.TryGetValue(key, out var list)) buckets.Add(key, list = new List<int>());
             list.Add(i);
         }

@@ -91,16 +91,13 @@ public class Plugin : BasePlugin
         AskaShared.Game.LocalPlayerTool.Register(Log, "TidyTerrain_Tool", Vector3.zero,
             typeof(TidyTerrainTool));
 
-        // A null slot for the unused prefix or postfix.
-        HarmonyMethod? none = null;
-
         // Start of a heightmap operation; level operations are reported to the retention service.
         ArmingReport.TryPatch(harmony,
             AccessTools.Method(typeof(HeightmapTool), nameof(HeightmapTool.RunOnArea),
                 new[] { typeof(TerraformingToolOperation), typeof(float), typeof(float), typeof(float), typeof(Vector3), typeof(float) }),
             "SSSGame.HeightmapTool.RunOnArea",
             prefix: new HarmonyMethod(typeof(LevelingCompletionPatch), nameof(LevelingCompletionPatch.OnRunOnAreaPrefix)),
-            postfix: none);
+            postfix: null);
 
         // A completed grid turns into its result structure here; the prefix still sees the grid.
         ArmingReport.TryPatch(harmony,

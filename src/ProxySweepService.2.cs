@@ -90,7 +90,7 @@ internal static class ProxySweepService
             _scratch = new Il2CppSystem.Collections.Generic.List<WorldItemInstance>();
         }
         // The squared range is compared with the squared x/z distance; height is ignored.
-        float parkedRangeSq = 120f * 120f;
+        float sweepRangeSq = SweepRangeMeters * SweepRangeMeters;
         for (int step = 0; step < budget; step++)
         {
             // Wraps against the count read this frame, which also recovers the cursor after the
@@ -103,8 +103,8 @@ internal static class ProxySweepService
             UnityEngine.Vector3 entry = MovedWorldGenRegistry.PositionAt(entryIndex);
             float dx = entry.x - playerPos.x;
             float dz = entry.z - playerPos.z;
-            bool parked = (dx * dx) + (dz * dz) > parkedRangeSq;
-            if (parked)
+            bool outOfRange = (dx * dx) + (dz * dz) > sweepRangeSq;
+            if (outOfRange)
             {
                 // Out-of-range entries still use up one step of the budget.
                 continue;
@@ -117,8 +117,7 @@ internal static class ProxySweepService
             int n = _scratch.Count;
             for (int i = 0; i < n; i++)
             {
-                WorldItemInstance? inst = _scratch[i];
-                BiomeItemInstance? instance = TidyTerrainService.AsBiomeItemInstance(inst);
+                BiomeItemInstance? instance = TidyTerrainService.AsBiomeItemInstance(_scratch[i]);
                 if (instance == null)
                 {
                     continue;

@@ -91,11 +91,11 @@ namespace AskaTidyTerrain
                 int entryIndex = _cursor++;
 
                 UnityEngine.Vector3 entry = MovedWorldGenRegistry.PositionAt(entryIndex);
-                float ddx = entry.x - playerPos.x;
-                float ddz = entry.z - playerPos.z;
+                float dx = entry.x - playerPos.x;
+                float dz = entry.z - playerPos.z;
                 // Distance is checked in the horizontal plane only: 120 m squared is 14400, and
                 // far entries are skipped, though they still use up budget.
-                if (ddx * ddx + ddz * ddz > rangeSqr)
+                if (dx * dx + dz * dz > rangeSqr)
                     continue;
 
                 _scratch.Clear();

@@ -149,11 +149,11 @@ namespace AskaTidyTerrain
                 var handler = BiomeItemInstance.Handler;
                 if (handler == null)
                     return false;
-                var desc = handler._descriptorsTable;
-                if (desc == null)
+                var table = handler._descriptorsTable;
+                if (table == null)
                     return false;
                 // Only the count is compared; a same-sized swap of descriptors is not detected.
-                return desc.Count != _descriptorCountAtInit;
+                return table.Count != _descriptorCountAtInit;
             }
             catch (Exception)
             {

@@ -126,7 +126,7 @@ namespace AskaTidyTerrain
                     var ground = new GroundSample(pos, structureTransform);
                     // Cave spots are skipped because the ground sample there is not the surface
                     // the structure should sit on.
-                    if (TidyTerrainService.IsInsideCave(pos, ground, out _, out bool hasCeiling)) continue;
+                    if (TidyTerrainService.IsInsideCave(pos, ground, out _, out _)) continue;
                     if (!ground.TryGetY(out float groundY)) continue;
 
                     // delta is the signed vertical move, reused for gridY: a structure at y 12.0
@@ -297,12 +297,12 @@ namespace AskaTidyTerrain
 
         private static string SafeName(Structure structure)
         {
-            string go = "<unknown>";
+            string objectName = "<unknown>";
             try
             {
                 // Each name part is read in its own try so a failing StructureName still leaves
                 // the object name.
-                if (structure.gameObject != null) go = structure.gameObject.name;
+                if (structure.gameObject != null) objectName = structure.gameObject.name;
             }
             catch (Exception)
             {
@@ -311,13 +311,13 @@ namespace AskaTidyTerrain
             try
             {
                 string name = structure.StructureName;
-                if (!string.IsNullOrEmpty(name)) return $"{go} ({name})";
+                if (!string.IsNullOrEmpty(name)) return $"{objectName} ({name})";
             }
             catch (Exception)
             {
                 // Structure.StructureName resolves an Il2Cpp string property and can throw.
             }
-            return go;
+            return objectName;
         }
     }
 }

@@ -98,8 +98,8 @@ namespace AskaTidyTerrain
             if (Plugin.WorldGen)
             {
                 // Boulder destroys are counted in destroyedBoulders but not added to fixedCount.
-                int supp = ResnapSupplementaryInstancesInRegion(footprint, circles, y, out destroyedBoulders, out worldGenResnapped);
-                fixedCount += supp + worldGenResnapped;
+                int bouldersResnapped = ResnapSupplementaryInstancesInRegion(footprint, circles, y, out destroyedBoulders, out worldGenResnapped);
+                fixedCount += bouldersResnapped + worldGenResnapped;
             }
 
             // Refresh Vegetation Studio Pro once for the whole world-gen dirty set (not per moved instance).
@@ -257,8 +257,8 @@ namespace AskaTidyTerrain
         {
             try
             {
-                VSP instance = GetVegetationSystemPro();
-                if (instance == null)
+                VSP vegetationSystem = GetVegetationSystemPro();
+                if (vegetationSystem == null)
                 {
                     Plugin.Log.LogWarning("[TidyTerrain] no VegetationSystemPro found in scene; world-gen array writes were made but not marked dirty.");
                     return;
@@ -267,7 +267,7 @@ namespace AskaTidyTerrain
                 Il2CppSystem.Collections.Generic.List<VegetationCell> cellsIl2Cpp;
                 try
                 {
-                    cellsIl2Cpp = instance.VegetationCellList;
+                    cellsIl2Cpp = vegetationSystem.VegetationCellList;
                 }
                 catch (Exception ex)
                 {
@@ -282,7 +282,7 @@ namespace AskaTidyTerrain
                     Plugin.Log.LogWarning("[TidyTerrain] VegetationCellList unavailable/empty; falling back to global SetVegetationCellsDirty().");
                     try
                     {
-                        instance.SetVegetationCellsDirty();
+                        vegetationSystem.SetVegetationCellsDirty();
                     }
                     catch (Exception ex)
                     {
@@ -382,7 +382,7 @@ namespace AskaTidyTerrain
                     {
                         // Indexes the list again with the cached index, giving a fresh wrapper for
                         // the same cell.
-                        instance.ClearCache(cellsIl2Cpp[idx]);
+                        vegetationSystem.ClearCache(cellsIl2Cpp[idx]);
                         cellsInvalidated++;
                     }
                     catch (Exception ex)
@@ -398,7 +398,7 @@ namespace AskaTidyTerrain
                     Plugin.Log.LogWarning("[TidyTerrain] one or more moved world-gen positions did not match a loaded VegetationCell; falling back to global SetVegetationCellsDirty() as a safety net.");
                     try
                     {
-                        instance.SetVegetationCellsDirty();
+                        vegetationSystem.SetVegetationCellsDirty();
                     }
                     catch (Exception ex)
                     {
@@ -662,10 +662,9 @@ namespace AskaTidyTerrain
                 }
 
                 // Persistence: write the new Y into the buffer's positions array; X/Z stay as the engine has them.
-                float3 newPosFloat3 = new float3(currentPos.x, targetY, currentPos.z);
                 // Writes the whole float3 but keeps the original X/Z, so only Y changes in the
                 // stored instance data.
-                positionsArray[index] = newPosFloat3;
+                positionsArray[index] = new float3(currentPos.x, targetY, currentPos.z);
 
                 // Recorded for this pass's cell refresh, matched XZ-only against VegetationCellBounds.
                 _movedWorldGenPositions.Record(newPos.x, newPos.z, newPos.y);

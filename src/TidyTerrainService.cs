@@ -1197,7 +1197,7 @@ internal static class TidyTerrainService
                 // Places the point that lies BoulderSinkFraction of the way up the scaled mesh at
                 // groundY, so that fraction of the boulder ends up below ground. The mesh bottom
                 // is center - extents and the top is center + extents, so that point is center +
-                // extents * (2f - 1). Example: bounds center.y 1 and extents.y 1 (mesh spans
+                // extents * (2 * fraction - 1). Example: bounds center.y 1 and extents.y 1 (mesh spans
                 // 0..2), scale.y 1.5 and fraction 0.5 give groundY - 1.5 * (1 + 0) = groundY -
                 // 1.5. The boulder then spans groundY - 1.5 to groundY + 1.5.
                 return groundY - scale.y * (bounds.center.y + bounds.extents.y * (2f * Plugin.BoulderSinkFraction - 1f));
